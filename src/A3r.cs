@@ -141,6 +141,9 @@ namespace cydeZa
                 header.DataStartBytes = input.Skip(_position).Take(header.DataStartBytes.Length).ToArray();
                 _position += header.DataStartBytes.Length;
 
+                header.VersionBytes = input.Skip(_position).Take(header.VersionBytes.Length).ToArray();
+                _position += header.VersionBytes.Length;
+
                 header.ParticleRadiusBytes = input.Skip(_position).Take(header.ParticleRadiusBytes.Length).ToArray();
                 _position += header.ParticleRadiusBytes.Length;
 
@@ -204,9 +207,10 @@ namespace cydeZa
                 // count is reached, ReadSingle throws EndOfStreamException.
                 for (var i = 0; i < header.ParticlesCount; i++)
                 {
-                    // Only the position is read. v, f and a keep their defaults, so every loaded
-                    // particle has a = 1.
+                    // Only the position is read per particle. a comes from the header's radius, and
+                    // v and f keep their defaults.
                     var newParticle = new particle();
+                    newParticle.a = header.ParticleRadius;
 
                     newParticle.r.X = reader.ReadSingle();
                     newParticle.r.Y = reader.ReadSingle();
@@ -293,7 +297,6 @@ namespace cydeZa
             // The file is loaded in the constructor, before any graphics device exists. An empty
             // file makes particles[0] throw.
             particles = A3RHelper.LoadA3R("09700.a3r");
-            // LoadA3R never sets a, so every sphere is drawn at scale 1.
             x = (float)particles[0].a;
             N = particles.Length;
 

@@ -11,13 +11,14 @@ namespace cydeZa
         public void SaveA3R_writes_header_and_floats_and_LoadA3R_reads_them_back()
         {
             string file = Path.GetTempFileName();
-            var particles = new[] { new particle { r = new Vector3(1, 2, 3) }, new particle { r = new Vector3(-4, 5.5f, 6) } };
+            var particles = new[] { new particle { r = new Vector3(1, 2, 3), a = 2.5 }, new particle { r = new Vector3(-4, 5.5f, 6) } };
 
             A3RHelper.SaveA3R(particles, file);
             particle[] loaded = A3RHelper.LoadA3R(file);
 
             Assert.Equal(40 + 2 * 12, new FileInfo(file).Length);
             Assert.Equal(new[] { particles[0].r, particles[1].r }, new[] { loaded[0].r, loaded[1].r });
+            Assert.All(loaded, p => Assert.Equal(2.5, p.a));
         }
 
         [Fact]
