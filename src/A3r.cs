@@ -281,7 +281,7 @@ namespace cydeZa
         private Model Model_Sph;
         private float aspectRatio;
         private Vector3 cameraPosition = new Vector3(100.0f, 0.0f, 0.0f);
-        private Vector3 cameraTarget = new Vector3(50.0f, 0.0f, 0.0f);
+        private Vector3 cameraTarget = new Vector3(0.0f, 0.0f, 0.0f);
         private Vector3 cameraUpVector = Vector3.Up;
         private float x;
         private int N;
@@ -339,9 +339,9 @@ namespace cydeZa
             // from the start-of-frame state.
             Vector3 left = Vector3.Cross(viewDir, upVect);
 
-            // The rotation is scaled by elapsed milliseconds, so at 60 fps (about 16.7 ms per
-            // frame) one frame turns about 8.3°.
-            float angleStep = MathHelper.ToRadians(0.5f);    // 0.5d elev/azim
+            // The half-degree step is per target frame (1/60 s) and is scaled by the elapsed
+            // milliseconds, so the camera turns 30° a second.
+            float angleStep = MathHelper.ToRadians(0.5f) / (float)TargetElapsedTime.TotalMilliseconds;    // 0.5d elev/azim
             // Zoom is a fixed 2 units per frame and is not scaled by time, so its speed depends on
             // the frame rate.
             float posDelta = 2.0f;
@@ -381,7 +381,8 @@ namespace cydeZa
                 upVect = Vector3.Transform(upVect, Matrix.CreateFromAxisAngle(viewDir, -(float)gameTime.ElapsedGameTime.TotalMilliseconds * angleStep));
             }
 
-            if (kbState.IsKeyDown(Keys.W))
+            // Zoom stops short of the target, where the view ray would have no direction.
+            if (kbState.IsKeyDown(Keys.W) && viewRay.Length() > posDelta)
             {
                 viewRay -= viewDir * posDelta;
             }

@@ -1,6 +1,9 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace cydeZa
@@ -57,6 +60,35 @@ namespace cydeZa
                 Assert.Equal(Color.Yellow, pixels[0]);
                 Assert.NotEqual(Color.Yellow, pixels[(size.Height / 2 - dy) * size.Width + size.Width / 2]);
                 Assert.NotEqual(Color.Yellow, pixels[(size.Height / 2 + dy) * size.Width + size.Width / 2]);
+            }
+        }
+
+        class SteppedViewer : a3r
+        {
+            public void Step() => Update(new GameTime(TimeSpan.Zero, TargetElapsedTime));
+            public Vector3 Ray => Field("cameraTarget") - Field("cameraPosition");
+            Vector3 Field(string name) => (Vector3)typeof(a3r).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
+        }
+
+        [Fact]
+        public void Held_keys_zoom_up_to_the_centre_and_turn_the_camera_half_a_degree_a_frame()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            A3RHelper.SaveA3R(new[] { new particle { r = new Vector3(0, 10, 0) }, new particle { r = new Vector3(0, -10, 0) } },
+                Path.Combine(dir, "09700.a3r"));
+            Directory.SetCurrentDirectory(dir);
+            using (var game = new SteppedViewer())
+            {
+                var keys = new List<Keys> { Keys.W };
+                typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { keys });
+                // 100 units from the centre, 2 a frame: the 50th step would land on it.
+                for (int i = 0; i < 60; i++) game.Step();
+                Assert.InRange(game.Ray.Length(), 1f, 2f);
+
+                keys[0] = Keys.D;
+                Vector3 before = game.Ray;
+                game.Step();
+                Assert.Equal(0.5, MathHelper.ToDegrees(MathF.Acos(Vector3.Dot(Vector3.Normalize(before), Vector3.Normalize(game.Ray)))), 1);
             }
         }
     }
