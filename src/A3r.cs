@@ -156,31 +156,31 @@ namespace cydeZa
             /// <returns>A Byte[] array containing the serialized version of the object.</returns>
             public Byte[] GetBytes()
             {
-                Byte[] _fileType = this.FileTypeBytes;
-                Byte[] _particlesCount = this.ParticlesCountBytes;
-                Byte[] _dataStart = this.DataStartBytes;
-                Byte[] _version = this.VersionBytes;
-                Byte[] _particleRadius = this.ParticleRadiusBytes;
+                Byte[] fileTypeBytes = this.FileTypeBytes;
+                Byte[] particlesCountBytes = this.ParticlesCountBytes;
+                Byte[] dataStartBytes = this.DataStartBytes;
+                Byte[] versionBytes = this.VersionBytes;
+                Byte[] particleRadiusBytes = this.ParticleRadiusBytes;
 
                 // The 40-byte buffer fixes the header size: type 4, count 4, data start 4, version
                 // 12 and radius 8 fill the first 32 bytes, and the last 8 stay zero.
                 Byte[] _result = new Byte[40];
                 int _position = 0;
 
-                _fileType.CopyTo(_result, _position);
-                _position += _fileType.Length;
+                fileTypeBytes.CopyTo(_result, _position);
+                _position += fileTypeBytes.Length;
 
-                _particlesCount.CopyTo(_result, _position);
-                _position += _particlesCount.Length;
+                particlesCountBytes.CopyTo(_result, _position);
+                _position += particlesCountBytes.Length;
 
-                _dataStart.CopyTo(_result, _position);
-                _position += _dataStart.Length;
+                dataStartBytes.CopyTo(_result, _position);
+                _position += dataStartBytes.Length;
 
-                _version.CopyTo(_result, _position);
-                _position += _version.Length;
+                versionBytes.CopyTo(_result, _position);
+                _position += versionBytes.Length;
 
-                _particleRadius.CopyTo(_result, _position);
-                _position += _particleRadius.Length;
+                particleRadiusBytes.CopyTo(_result, _position);
+                _position += particleRadiusBytes.Length;
 
                 return _result;
             }
