@@ -283,7 +283,7 @@ namespace cydeZa
         private Vector3 cameraPosition = new Vector3(100.0f, 0.0f, 0.0f);
         private Vector3 cameraTarget = new Vector3(0.0f, 0.0f, 0.0f);
         private Vector3 cameraUpVector = Vector3.Up;
-        private float x;
+        private float particleRadius;
         private int N;
         
 
@@ -297,7 +297,7 @@ namespace cydeZa
             // The file is loaded in the constructor, before any graphics device exists. An empty
             // file makes particles[0] throw.
             particles = A3RHelper.LoadA3R("09700.a3r");
-            x = (float)particles[0].a;
+            particleRadius = (float)particles[0].a;
             N = particles.Length;
 
             for (int i = 0; i < N; i++) cameraTarget+= particles[i].r;
@@ -404,7 +404,7 @@ namespace cydeZa
         {
             GraphicsDevice.Clear(Color.Yellow);
             for(int i=0; i<N;i++){
-            DrawModel(Model_Sph,particles[i].r,x,
+            DrawModel(Model_Sph,particles[i].r,particleRadius,
             Matrix.CreateLookAt(cameraPosition, cameraTarget, cameraUpVector),
                 Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45.0f), aspectRatio, 1.0f, 10000.0f));
             }
