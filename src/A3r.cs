@@ -243,9 +243,9 @@ namespace cydeZa
                 for (var i = 0; i < particles.Length;i++)
                 {
                     var p=particles[i];
-                    writer.Write((float)p.r.X);
-                    writer.Write((float)p.r.Y);
-                    writer.Write((float)p.r.Z);
+                    writer.Write(p.r.X);
+                    writer.Write(p.r.Y);
+                    writer.Write(p.r.Z);
                 }
 
                 writer.Close();
@@ -301,7 +301,7 @@ namespace cydeZa
             N = particles.Length;
 
             for (int i = 0; i < N; i++) cameraTarget+= particles[i].r;
-            cameraTarget /= (float)N;
+            cameraTarget /= N;
 
         }
 
