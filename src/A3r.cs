@@ -322,10 +322,8 @@ namespace cydeZa
 
         protected override void Update(GameTime gameTime)
         {
-            KeyboardState keyboardState = Keyboard.GetState();
-            if (keyboardState.IsKeyDown(Keys.Escape)) Exit();            
-
             KeyboardState kbState = Keyboard.GetState();
+            if (kbState.IsKeyDown(Keys.Escape)) Exit();            
 
 
             // Rotating the ray and then rebuilding the position as target minus ray keeps the
